@@ -1,0 +1,73 @@
+using System;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.IO;
+
+using System.Data;
+using MiriLin.Utils;
+using System.Net.Http;
+using System.Net.Http.Headers;
+
+namespace PosProcLibrary.Utils
+{
+    class HttpUtils
+    {
+        private static bool CheckValidationResult(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        {
+            return sslPolicyErrors == SslPolicyErrors.None;
+        }
+
+        #region 向主机请求数据 [post]
+        /// <summary>
+        /// 向主机请求数据
+        /// </summary>
+        public static bool PostTrans(string url, string data, ref string response)
+        {
+            try
+            {
+                CommonUtils.WriteLog("接口请求数据" + data, "A-A");
+
+                byte[] buffer = System.Text.Encoding.UTF8.GetBytes(data);
+
+                if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
+                {
+                    ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);  //实现验证服务器端证书  
+                }
+
+                WebRequest request;
+                request = WebRequest.Create(new Uri(url));
+
+                request.Method = "POST";
+                request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";//统一声明为utf-8编码
+                request.ContentLength = buffer.Length;
+
+                //超时时间
+                request.Timeout = 60000;
+
+                using (Stream webStream = request.GetRequestStream())
+                {
+                    webStream.Write(buffer, 0, buffer.Length);
+                }
+                var responseStream = request.GetResponse().GetResponseStream();
+                var streamReader = new StreamReader(responseStream);
+
+                string jsonStr = streamReader.ReadToEnd().Trim();
+                response = jsonStr;
+
+                CommonUtils.WriteLog(url + "接口返回数据：" + response, "B-B");
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                response = "访问失败：" + ex.Message;
+                CommonUtils.WriteLog("接口异常:" + response, "C-C");
+
+                return false;
+            }
+        }
+        #endregion
+    }
+}
