@@ -177,4 +177,70 @@ namespace MiriLin.PosData
         public int bjfp;
 
     }
+
+    /// <summary>
+    /// 商品(金额以“分”为单位)
+    /// </summary>
+    public class Goods
+    {
+        /// <summary>
+        /// 商品ID
+        /// </summary>
+        public int Id;
+        public string Code;
+        public string Name;
+        /// <summary>
+        /// 商品分类
+        /// </summary>
+        public string ClassType;
+        public string Unit;
+        /// <summary>
+        /// 规格
+        /// </summary>
+        public string logoName;
+        public string BarCode;
+        public double SaleCount;
+        public int Price;
+        public int SaleMoney;
+        public int Discount;
+        /// <summary>
+        /// 税率
+        /// </summary>
+        public double taxrate;
+        /// <summary>
+        /// 免税标记
+        /// </summary>
+        public int Ms_bj;
+        /// <summary>
+        /// 原子小票序号
+        /// </summary>
+        public int SubTicktInx_old;
+        /// <summary>
+        /// 原商品序号
+        /// </summary>
+        public int SubGoodsInx_old;
+        /// <summary>
+        /// 开票金额
+        /// </summary>
+        public int je;
+        /// <summary>
+        /// 税额
+        /// </summary>
+        public int se;
+    }
+
+    /// <summary>
+    /// 小票信息(金额以“分”为单位)
+    /// </summary>
+    public class TicketInfo
+    {
+        /// <summary>
+        /// 交易时间
+        /// </summary>
+        public string Jysj;
+        public int TotalMoney;
+        public int Taxtotal;
+        public List<Goods> GoodList = new List<Goods>();
+        public List<Payment> PayMents = new List<Payment>();
+    }
 }

@@ -45,5 +45,37 @@ namespace MiriLin.Utils
 
         }
 
+        #region DataRow取值
+        public static int GetInt(object value)
+        {
+            if (value is DBNull) return 0;
+            return Int32.Parse(value.ToString());
+        }
+
+        public static Int64 GetInt64(object value)
+        {
+            if (value is DBNull) return 0;
+            return Int64.Parse(value.ToString());
+        }
+
+        public static double GetDouble(object value)
+        {
+            if (value is DBNull) return 0;
+            return Double.Parse(value.ToString());
+        }
+
+        public static String GetString(object value)
+        {
+            if (value is DBNull) return "";
+            return value.ToString();
+        }
+
+        public static int GetMoney(object value)
+        {
+            if (value is DBNull) return 0;
+            return CommonUtils.StringToMoney(value.ToString());
+        }
+        #endregion
+
     }
 }

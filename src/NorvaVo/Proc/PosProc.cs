@@ -3,6 +3,7 @@ using CommonService.PubData;
 using CommonService.Utils.Db;
 using DataProvider;
 using MiriLin.Data;
+using MiriLin.Utils;
 using Newtonsoft.Json;
 using PlatformService.Data.PlatformReceiptData;
 using System;
@@ -43,7 +44,7 @@ namespace NorvaVo.Proc
             MiriLin.Data.invoiceRes res = new MiriLin.Data.invoiceRes();
             try
             {
-                req = CommonService.Utils.Common.JsonHelper.FromJson<MiriLin.Data.invoiceReq>(CommonService.Utils.Common.JsonHelper.ToJson(reqObj));
+                req = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<MiriLin.Data.invoiceReq>(MiriLin.Utils.JsonHelper.SerializeObject(reqObj));
             }
             catch (Exception)
             {
@@ -1731,7 +1732,7 @@ namespace NorvaVo.Proc
             P_CancelFP req = new P_CancelFP();
             try
             {
-                req = CommonService.Utils.Common.JsonHelper.FromJson<P_CancelFP>(CommonService.Utils.Common.JsonHelper.ToJson(reqObj));
+                req = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<P_CancelFP>(MiriLin.Utils.JsonHelper.SerializeObject(reqObj));
             }
             catch (Exception)
             {
@@ -1855,9 +1856,9 @@ namespace NorvaVo.Proc
 
             HttpResponseMessage response = new HttpResponseMessage();
             BillingOrder order = new BillingOrder();
-            order.order.hsje = hsje;
-            order.order.bhsje = bhsje;
-            order.order.se = se;
+            order.order.ordertotal = hsje;
+            order.order.bhtaxtotal = bhsje;
+            order.order.taxtotal = se;
             order.order.detail = detail;
             LogHelper.Info("", "AAA", "cancelpay接口请求detail的值：=" + order.order.detail, "");
             order.identity = identity;
@@ -1890,7 +1891,7 @@ namespace NorvaVo.Proc
                 jsonData = MiriLin.Proc.dzfpEncrypt.Encrypt(jsonData);
                 MiriLin.Utils.CommonUtils.WriteBeginLog("退货传给诺诺的加密数据", MiriLin.Utils.PbUtil.Serialize(jsonData), orderno);
                 jsonData = "order=" + jsonData;
-                if (CommonService.Utils.Common.NetUtils.PostTrans_value(UrlSign, jsonData, ref result1))
+                if (PosProcLibrary.Utils.HttpUtils.PostTrans(UrlSign, jsonData, ref result1))
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("cancelpay请求接口返回的内容为：" + result1, "bbb");
                     MiriLin.Data.invoiceRes cancelres = Newtonsoft.Json.JsonConvert.DeserializeObject<MiriLin.Data.invoiceRes>(result1);
@@ -2054,7 +2055,7 @@ namespace NorvaVo.Proc
             R_FPKJ result = null;
             try
             {
-                req = CommonService.Utils.Common.JsonHelper.FromJson<P_FPKJ>(CommonService.Utils.Common.JsonHelper.ToJson(reqObj));
+                req = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<P_FPKJ>(MiriLin.Utils.JsonHelper.SerializeObject(reqObj));
             }
             catch (Exception)
             {
@@ -2194,7 +2195,7 @@ namespace NorvaVo.Proc
                 string senid = System.Guid.NewGuid().ToString().Replace("-", "").Substring(0, 32);
                 string subMethod = "nuonuo.electronInvoice.requestBilling";   //method方法名
 
-                string order = CommonService.Utils.Common.JsonHelper.ToJson(orderParam);
+                string order = MiriLin.Utils.JsonHelper.SerializeObject(orderParam);
 
                 MiriLin.Utils.CommonUtils.WriteLog("appKey：\n" + appKey + " taxnum：\n" + taxnum + " senid：\n" + senid + " method：\n" + subMethod + " 请求：\n" + order, "");
 
@@ -2205,7 +2206,7 @@ namespace NorvaVo.Proc
 
                 try
                 {
-                    result = CommonService.Utils.Common.JsonHelper.FromJson<R_FPKJ>(sendJsonStr);
+                    result = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<R_FPKJ>(sendJsonStr);
                 }
                 catch (Exception)
                 {
@@ -2499,7 +2500,7 @@ namespace NorvaVo.Proc
             R_QueryFP result = null;
             try
             {
-                req = CommonService.Utils.Common.JsonHelper.FromJson<P_QueryFP>(CommonService.Utils.Common.JsonHelper.ToJson(reqObj));
+                req = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<P_QueryFP>(MiriLin.Utils.JsonHelper.SerializeObject(reqObj));
             }
             catch (Exception)
             {
@@ -2660,7 +2661,7 @@ namespace NorvaVo.Proc
                 string token = inf.Val4;
                 senid = System.Guid.NewGuid().ToString().Replace("-", "").Substring(0, 32);
                 string subMethod = "nuonuo.ElectronInvoice.queryInvoiceResult";
-                order = CommonService.Utils.Common.JsonHelper.ToJson(req);
+                order = MiriLin.Utils.JsonHelper.SerializeObject(req);
 
                 MiriLin.Utils.CommonUtils.WriteLog("appKey：\n" + appKey, "");
 
@@ -2680,7 +2681,7 @@ namespace NorvaVo.Proc
 
                 try
                 {
-                    result = CommonService.Utils.Common.JsonHelper.FromJson<R_QueryFP>(sendJsonStr);
+                    result = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<R_QueryFP>(sendJsonStr);
                 }
                 catch (Exception)
                 {
