@@ -46,3 +46,10 @@ CREATE TABLE IF NOT EXISTS FPJL_CH_SP (SKTNO VARCHAR(10), JLBH BIGINT, HCRQ DATE
 
 CREATE TABLE IF NOT EXISTS INTERFACE_PARAM (CODE VARCHAR(10) PRIMARY KEY, URL VARCHAR(200), APPKEY VARCHAR(100),
   APPSECRET VARCHAR(100), VAL1 VARCHAR(200), VAL2 VARCHAR(200), VAL3 VARCHAR(200), VAL4 VARCHAR(200), VAL5 VARCHAR(200));
+
+-- the invoice platform (its stand-in on 127.0.0.1:8017): Url the red-letter API, Val1 the seller's tax number,
+-- Val2 the identity for the red-letter API, Val3 the open API, Val4 its token, Val5 "1": receipts go to the
+-- receipt platform
+REPLACE INTO INTERFACE_PARAM (CODE,URL,APPKEY,APPSECRET,VAL1,VAL2,VAL3,VAL4,VAL5) VALUES ('801',
+  'http://127.0.0.1:8017/redletter', 'pos-app-key', 'pos-app-secret', '91310000MA1POS001X', 'pos-identity',
+  'http://127.0.0.1:8017/open/v1/services', 'pos-token', '1');

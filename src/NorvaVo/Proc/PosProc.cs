@@ -974,6 +974,9 @@ namespace NorvaVo.Proc
                     det.taxfreeamt = Convert.ToString(MiriLin.Utils.CommonUtils.MoneyToDouble(ticketInfo.GoodList[i].je));
                     det.tax = "0";
                 }
+                det.tckt_inx = ticketInfo.GoodList[i].SubTicktInx_old;
+                det.inx = ticketInfo.GoodList[i].SubGoodsInx_old;
+                det.sp_id = ticketInfo.GoodList[i].Id;
                 det.spec = ticketInfo.GoodList[i].logoName;
                 det.unit = ticketInfo.GoodList[i].Unit;
                 det.spbm = ticketInfo.GoodList[i].BarCode;
@@ -2229,7 +2232,7 @@ namespace NorvaVo.Proc
                  double   taxfreeamt = 0;
                  double   tax = 0;
                  double   taxrate = 0;
-                    if (result.code!="E0000")
+                    if (result.code=="E0000")
                     {
                             MiriLin.Utils.CommonUtils.WriteLog("cancelpay返回的fpqqlsh为：" + result.result.invoiceSerialNum, "bbb");
 
