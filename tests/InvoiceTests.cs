@@ -126,6 +126,22 @@ namespace Tests
             DataTable lines = TestData.Select("select SP_ID,HSJE from FPJL_CH_SP where SKTNO=:SKTNO order by INX", new { SKTNO = ret.Sktno });
             Assert.Equal(2, lines.Rows.Count);
             Assert.Equal(-18.00m, lines.Rows[1]["HSJE"]);
+
+            // the red-letter API unreachable: false, and nothing stored
+            Ticket sale2 = TestData.Sale(28, 0);
+            Invoiced(sale2, "011001900111", "00000004");
+            Ticket ret2 = TestData.Return(sale2);
+            TestData.Exec("update INTERFACE_PARAM set URL='http://127.0.0.1:8019/redletter' where CODE='801'", new { });
+            try
+            {
+                Assert.False(Call(PosProc.CancelFP, "{\"orderno\":\"" + ret2.OrderNo + "\"}", out resObj, out msgInfo));
+            }
+            finally
+            {
+                TestData.Exec("update INTERFACE_PARAM set URL='http://127.0.0.1:8017/redletter' where CODE='801'", new { });
+            }
+            Assert.Contains("冲红失败访问失败", msgInfo.msg);
+            Assert.Equal(0, Rows("FPJL_CH", ret2).Rows.Count);
         }
 
         [Fact]

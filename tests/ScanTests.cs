@@ -70,6 +70,13 @@ namespace Tests
             Assert.Equal(9002, lines.Rows[1]["SP_ID"]);
             // the callback's lines split the invoiced 25 over the items' sale amounts, 10 : 20
             Assert.Equal(16.67m, lines.Rows[1]["HSJE"]);
+
+            // a sale whose items are returned has no lines to store: nothing is stored and the platform hears 9999
+            Ticket returned = TestData.Sale(25, 5);
+            TestData.Return(returned);
+            Assert.True(Scan("callback", returned.OrderNo, content.Replace(t.OrderNo, returned.OrderNo), out res, out msgInfo));
+            Assert.Equal("9999", res.status);
+            Assert.Equal(0, TestData.Select("select 1 from FPJL where SKTNO=:SKTNO", new { SKTNO = returned.Sktno }).Rows.Count);
         }
 
         [Fact]

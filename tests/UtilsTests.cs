@@ -4,6 +4,8 @@ using System.Data.Common;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using MiriLin.Utils;
 using Xunit;
 
@@ -69,6 +71,7 @@ namespace Tests
             Assert.Equal("发票", CommonUtils.GetChinese(" " + garbled + " "));
             Assert.Equal("abc", CommonUtils.TransStr("abc", 850, 936));
             Assert.Equal("abc", CommonUtils.cp850ToGbk("abc"));
+            Assert.Equal("发票", CommonUtils.cp850ToGbk(garbled));
         }
 
         [Fact]
@@ -96,6 +99,15 @@ namespace Tests
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             LogFileWriter.Write(dir, "file-line");
             Assert.Contains("file-line", ReadShared(Path.Combine(dir, DateTime.Now.ToString("yyyy-MM-dd") + ".log")));
+
+            // eight threads logging to two folders in turn lose no line
+            string dir2 = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Parallel.For(0, 8, t =>
+            {
+                for (int i = 0; i < 100; i++) LogFileWriter.Write(i % 2 == 0 ? dir : dir2, "line " + t + " " + i);
+            });
+            string day = DateTime.Now.ToString("yyyy-MM-dd") + ".log";
+            Assert.Equal(802, (ReadShared(Path.Combine(dir, day)) + ReadShared(Path.Combine(dir2, day))).Split('\n').Length);
 
             CommonUtils.WriteServiceLog("APP", "service-line", "T2");
             string service = Path.Combine(ConfigurationManager.AppSettings["logPath"], "Service" + DateTime.Now.ToString("yyyy-MM-dd") + ".log");
@@ -133,6 +145,18 @@ namespace Tests
                     Assert.Equal(new DateTime(2026, 1, 2, 3, 4, 5), DbUtils.GetDateTime(reader, 5));
                 }
             }
+
+            // threads asking for different databases at once each get their own
+            int wrong = 0;
+            Parallel.For(0, 8, t =>
+            {
+                for (int i = 0; i < 5000; i++)
+                {
+                    DbConnection conn = t % 2 == 0 ? DBConnManager.GetDBConnection() : DBConnManager.GetDBConnection_PTK();
+                    if (conn.ConnectionString.Contains("Database=POS") != (t % 2 == 0)) Interlocked.Increment(ref wrong);
+                }
+            });
+            Assert.Equal(0, wrong);
         }
 
         public class Sample

@@ -238,8 +238,7 @@ public static byte[] Encrypt(byte[] s)
         {
             Encoding gb = Encoding.GetEncoding("gbk");
             Encoding cp850 = Encoding.GetEncoding("cp850");
-            byte[] bytes = gb.GetBytes(str);
-            bytes = Encoding.Convert(cp850, gb, bytes);
+            byte[] bytes = cp850.GetBytes(str);
             return gb.GetString(bytes);
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Data.Common;
 
 using System.Configuration;
@@ -6,7 +7,9 @@ namespace MiriLin.Utils
 {
     public class DBConnManager
     {
+        [ThreadStatic]
         private static string DbConnStr = null;
+        [ThreadStatic]
         private static DbProviderFactory DbProviderFactory = null;
 
         /// <summary>  
@@ -14,7 +17,7 @@ namespace MiriLin.Utils
         /// </summary>  
         /// <param name="name">提供连接信息的connectionStrings节点的名称</param>  
         /// <param name="adapter">初始化一个DbProviderFactory类型的对象。他主要通过全局配置下的providerKey的值如OracleClient、sqlclient、ole、odbc进入相应的case块的DbDataAdapter</param>  
-        public static DbConnection GetDBConnection(string name, DbDataAdapter adapter)
+        public static DbConnection GetDBConnection(string name, out DbDataAdapter adapter)
         {
             ConnectionStringSettings connSettings = ConfigurationManager.ConnectionStrings[name];
             DbProviderFactory factory = DbProviderFactories.GetFactory(connSettings.ProviderName);//从注册表中读取相应的工厂类型

@@ -52,6 +52,7 @@ namespace MiriLin.Utils
                 Directory.CreateDirectory(pathName);
             }
             string path = System.IO.Path.Combine(pathName, logFileName);
+            lock (sync)
             if (myWriter == null)
             {
                 //实例化MyStreamWriter类。
@@ -140,6 +141,7 @@ namespace MiriLin.Utils
                 Directory.CreateDirectory(pathName);
             }
             string path = System.IO.Path.Combine(pathName, logFileName);
+            lock (sync)
             if (myWriter == null)
             {
                 //实例化MyStreamWriter类。

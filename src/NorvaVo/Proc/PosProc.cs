@@ -1488,6 +1488,10 @@ namespace NorvaVo.Proc
             MiriLin.Data.orderData orderData = new MiriLin.Data.orderData();
             orderData.detail = new List<BillingDetail>();
             string result = GetTicketInfo1(_req, ref orderData);
+            if (!result.Equals("00"))
+            {
+                return "02";
+            }
             IDataProvider provider = DbHelper.PosProvider();
             object param = new object();
             StringBuilder sbSql = new StringBuilder();
@@ -1503,6 +1507,7 @@ namespace NorvaVo.Proc
                 bool flag = GetOrderInfo(0, req.c_orderno, out sktno, out jlbh, out sktno_old, out jlbh_old, out msgInfo);
                 if (!flag)
                 {
+                    DbHelper.RollBackTransaction(provider);
                     return "02";
                 }
                 MiriLin.Utils.CommonUtils.WriteLog("callback—sktno的值", sktno);
@@ -1520,6 +1525,7 @@ namespace NorvaVo.Proc
                 if (ret != 1)
                 {
                     LogHelper.Error("FPJL保存失败！sktno=" + sktno + " JLBH=" + jlbh, null);
+                    DbHelper.RollBackTransaction(provider);
                     return "02";
                 }
                 MiriLin.Utils.CommonUtils.WriteLog("插入fpjl", sktno);
@@ -1812,6 +1818,11 @@ namespace NorvaVo.Proc
                 {
                     resObj = fpqqlsh;
                 }
+                else
+                {
+                    msgInfo = ErrorMsg.E2001("冲红失败" + message);
+                    return false;
+                }
                 msgInfo.msg = message;
             }
             return true;
@@ -1924,6 +1935,7 @@ namespace NorvaVo.Proc
                             if (ret != 1)
                             {
                                 LogHelper.Error("FPJL_CH保存失败！SKTNO=" + sktno + " JLBH=" + jlbh, null);
+                                DbHelper.RollBackTransaction(provider);
                                 return false;
                             }
                             MiriLin.Utils.CommonUtils.WriteLog("插入FPJL_CH", sktno);
@@ -1967,7 +1979,7 @@ namespace NorvaVo.Proc
                         string fpqqlsh1 = "";
                         MiriLin.Utils.CommonUtils.WriteLog(" 准备保存FPJL_CH2", orderno);
                         //保存FPJL开票
-
+                        DbHelper.BeginTransaction(provider);
                         try
                         {
 
@@ -1994,6 +2006,7 @@ namespace NorvaVo.Proc
                             if (ret != 1)
                             {
                                 LogHelper.Error("FPJL_CH保存失败！SKTNO=" + sktno + " JLBH=" + jlbh, null);
+                                DbHelper.RollBackTransaction(provider);
                                 return false;
                             }
                             MiriLin.Utils.CommonUtils.WriteLog("插入FPJL_CH2", sktno);
@@ -2029,11 +2042,17 @@ namespace NorvaVo.Proc
                         }
                     }
                 }
+                else
+                {
+                    message = result1;
+                    return false;
+                }
             }
             catch (Exception ex)
             {
                 message = "退货开票异常:" + ex.Message;
                 MiriLin.Utils.CommonUtils.WriteEndLog("cancelPay异常：", message, "");
+                return false;
             }
 
             return true;
@@ -2258,6 +2277,7 @@ namespace NorvaVo.Proc
                                 if (ret != 1)
                                 {
                                     LogHelper.Error("FPJL_CH保存失败！SKTNO=" + sktno + " JLBH=" + jlbh, null);
+                                    DbHelper.RollBackTransaction(provider);
                                     return false;
                                 }
                                 MiriLin.Utils.CommonUtils.WriteLog("插入FPJL_CH",  sktno);
@@ -2298,7 +2318,7 @@ namespace NorvaVo.Proc
                               string fpqqlsh1 = "";
                             MiriLin.Utils.CommonUtils.WriteLog(" 准备保存FPJL_CH2", req.orderNo);
                             //保存FPJL开票
-                              
+                              DbHelper.BeginTransaction(provider);
                                try
                                {
 
@@ -2323,6 +2343,7 @@ namespace NorvaVo.Proc
                                 if (ret != 1)
                                 {
                                     LogHelper.Error("FPJL_CH保存失败！SKTNO=" + sktno + " JLBH=" + jlbh, null);
+                                    DbHelper.RollBackTransaction(provider);
                                     return false;
                                 }
                                 MiriLin.Utils.CommonUtils.WriteLog("插入FPJL_CH2", sktno);
@@ -2394,6 +2415,7 @@ namespace NorvaVo.Proc
                         {
                             LogHelper.Error("FPJL保存失败！sktno=" + sktno + " JLBH=" + jlbh, null);
                             msgInfo = ErrorMsg.E2001("接口失败FPJL保存失败！sktno=" + sktno + " JLBH=" + jlbh);
+                            DbHelper.RollBackTransaction(provider);
                             return false;
                         }
                         MiriLin.Utils.CommonUtils.WriteLog("插入fpjl", sktno);

@@ -50,11 +50,12 @@ namespace PosProcLibrary.Utils
                 {
                     webStream.Write(buffer, 0, buffer.Length);
                 }
-                var responseStream = request.GetResponse().GetResponseStream();
-                var streamReader = new StreamReader(responseStream);
-
-                string jsonStr = streamReader.ReadToEnd().Trim();
-                response = jsonStr;
+                using (var webResponse = request.GetResponse())
+                using (var streamReader = new StreamReader(webResponse.GetResponseStream()))
+                {
+                    string jsonStr = streamReader.ReadToEnd().Trim();
+                    response = jsonStr;
+                }
 
                 CommonUtils.WriteLog(url + "接口返回数据：" + response, "B-B");
 
