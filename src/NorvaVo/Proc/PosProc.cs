@@ -172,7 +172,7 @@ namespace NorvaVo.Proc
 /// <param name="req"></param>
 /// <param name="res"></param>
 /// <returns></returns>
-        public static string GetTicketInfo1(MiriLin.Data.BillJLBH_SKTNO req, ref MiriLin.Data.orderData res)
+        public static string GetTicketInfo_Callback(MiriLin.Data.BillJLBH_SKTNO req, ref MiriLin.Data.orderData res)
         {
             StringBuilder sbSql = new StringBuilder();
             MiriLin.PosData.TicketInfo ticketInfo = new MiriLin.PosData.TicketInfo();
@@ -1452,7 +1452,7 @@ namespace NorvaVo.Proc
                     return "-1";
                 }
                 //先将信息入库
-                string result = insretfpjl(_req, req, ref res);
+                string result = insertfpjl(_req, req, ref res);
 
                 if (result.Equals("00"))
                 {
@@ -1482,12 +1482,12 @@ namespace NorvaVo.Proc
         /// <param name="req"></param>
         /// <param name="res"></param>
         /// <returns></returns>
-        public static string insretfpjl(MiriLin.Data.BillJLBH_SKTNO _req, callbackContent req, ref MiriLin.Data.invoiceRes res)
+        public static string insertfpjl(MiriLin.Data.BillJLBH_SKTNO _req, callbackContent req, ref MiriLin.Data.invoiceRes res)
         {
-            MiriLin.Utils.CommonUtils.WriteLog(" callback进入insretfpjl", req.c_orderno);
+            MiriLin.Utils.CommonUtils.WriteLog(" callback进入insertfpjl", req.c_orderno);
             MiriLin.Data.orderData orderData = new MiriLin.Data.orderData();
             orderData.detail = new List<BillingDetail>();
-            string result = GetTicketInfo1(_req, ref orderData);
+            string result = GetTicketInfo_Callback(_req, ref orderData);
             if (!result.Equals("00"))
             {
                 return "02";
