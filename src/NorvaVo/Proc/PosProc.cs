@@ -142,7 +142,7 @@ namespace NorvaVo.Proc
             {
                 string result = GetTicketInfo(_req, ref orderData);
                 MiriLin.Utils.CommonUtils.WriteLog("message" + orderData.message, "");
-                if (result.Equals("00"))
+                if (result.Equals(Constant.RETCODE_SUCCESS))
                 {
                     MiriLin.Utils.CommonUtils.WriteBeginLog("开票传给诺诺的数据", MiriLin.Utils.PbUtil.Serialize(orderData), _req.sktno);
                     //将数据进行加密-返回是加密之后的-字符串格式
@@ -162,9 +162,9 @@ namespace NorvaVo.Proc
                 res.message = "获取开票信息失败:" + ex.Message.ToString();
                 res.message = MiriLin.Proc.dzfpEncrypt.Encrypt(res.message);
                 res.status = "9999";
-                return "-1";
+                return Constant.RETCODE_EXCEPTION;
             }
-            return "00";
+            return Constant.RETCODE_SUCCESS;
         }
 /// <summary>
 /// 传入SKTNO和JLBH
@@ -192,7 +192,7 @@ namespace NorvaVo.Proc
                 msgInfo2 = ErrorMsg.E2001("没有查到款台配置");
                 MiriLin.Utils.CommonUtils.WriteLog("没有查到款台配置", req.sktno);
                 res.message = "没有查到款台配置";
-                return "02";
+                return Constant.RETCODE_DATA_ERROR;
             }
 
             try
@@ -232,13 +232,13 @@ namespace NorvaVo.Proc
                     {
                         //退货的-不允许查
                         res.message = "是退货交易";
-                        return "02";
+                        return Constant.RETCODE_DATA_ERROR;
                     }
                 }
                 else
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("从XSJL或SKTXSJL中查小票信息失败", req.sktno);
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //根据销售记录和销售明细
@@ -292,7 +292,7 @@ namespace NorvaVo.Proc
                             {
                                 MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A1", req.sktno);
                                 res.message = "商品已选单退货";
-                                return "02";
+                                return Constant.RETCODE_DATA_ERROR;
                             }
                             else
                             {
@@ -312,7 +312,7 @@ namespace NorvaVo.Proc
                         {
                             MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A3", req.sktno);
                             res.message = "取商品信息失败";
-                            return "02";
+                            return Constant.RETCODE_DATA_ERROR;
                         }
                         ticketInfo.GoodList.Add(goods);
                     }
@@ -320,7 +320,7 @@ namespace NorvaVo.Proc
                 if (ticketInfo.GoodList.Count == 0)
                 {
                     res.message = "取商品信息失败";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //根据销售记录和付款方式表
@@ -360,7 +360,7 @@ namespace NorvaVo.Proc
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A5", req.sktno);
                     res.message = "取收款方式信息失败:";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
 
@@ -385,7 +385,7 @@ namespace NorvaVo.Proc
                     MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A7", req.sktno);
                     MiriLin.Utils.CommonUtils.WriteLog("可开票金额为0，JLBH =" + req.jlbh + ",sktno=" + req.sktno, req.sktno);
                     res.message = "可开票金额为0，JLBH =" + req.jlbh + ",sktno=" + req.sktno;
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
                 int spsumje = 0;
                 foreach (MiriLin.PosData.Goods good in ticketInfo.GoodList)
@@ -465,7 +465,7 @@ namespace NorvaVo.Proc
                 else
                 {
                     res.message = "取销方信息失败: ";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
 
@@ -474,7 +474,7 @@ namespace NorvaVo.Proc
             {
                 MiriLin.Utils.CommonUtils.WriteLog("取开票信息失败: " + ex.ToString(), req.sktno);
                 res.message = "取开票信息失败: " + ex.ToString() + req.sktno;
-                return "-1";
+                return Constant.RETCODE_EXCEPTION;
             }
 
             //收银机小票号一般做为诺诺发票开票订单号
@@ -567,7 +567,7 @@ namespace NorvaVo.Proc
             //买受人电话
             res.telephone = "";
 
-            return "00";
+            return Constant.RETCODE_SUCCESS;
         }
 
         //根据传入的笔数和款台，获取开票数据
@@ -606,7 +606,7 @@ namespace NorvaVo.Proc
                     msgInfo2 = ErrorMsg.E2001("没有查到款台配置");
                     MiriLin.Utils.CommonUtils.WriteLog("没有查到款台配置", req.sktno);
                     res.message = "没有查到款台配置";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //判断一下当前发票的状态-如果已经是开票状态，那么提示
@@ -618,7 +618,7 @@ namespace NorvaVo.Proc
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("开票时先查询，该笔交易是否已经开过票,已经开过，不能再开", req.sktno);
                     res.message = "开票时先查询，该笔交易是否已经开过票,已经开过，不能再开";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
 
@@ -649,13 +649,13 @@ namespace NorvaVo.Proc
                     {
                         //退货的-不允许查
                         res.message = "是退货交易";
-                        return "02";
+                        return Constant.RETCODE_DATA_ERROR;
                     }
                 }
                 else
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("从XSJL或SKTXSJL中查小票信息失败", req.sktno);
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //根据销售记录和销售明细
@@ -709,7 +709,7 @@ namespace NorvaVo.Proc
                             {
                                 MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A1", req.sktno);
                                 res.message = "商品已选单退货";
-                                return "02";
+                                return Constant.RETCODE_DATA_ERROR;
                             }
                             else
                             {
@@ -729,7 +729,7 @@ namespace NorvaVo.Proc
                         {
                             MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A3", req.sktno);
                             res.message = "取商品信息失败";
-                            return "02";
+                            return Constant.RETCODE_DATA_ERROR;
                         }
                         ticketInfo.GoodList.Add(goods);
                     }
@@ -737,7 +737,7 @@ namespace NorvaVo.Proc
                 if (ticketInfo.GoodList.Count == 0)
                 {
                     res.message = "取商品信息失败";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //根据销售记录和付款方式表
@@ -777,7 +777,7 @@ namespace NorvaVo.Proc
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A5", req.sktno);
                     res.message = "取收款方式信息失败:";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
 
@@ -802,7 +802,7 @@ namespace NorvaVo.Proc
                     MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A7", req.sktno);
                     MiriLin.Utils.CommonUtils.WriteLog("可开票金额为0，JLBH =" + req.jlbh + ",sktno=" + req.sktno, req.sktno);
                     res.message = "可开票金额为0，JLBH =" + req.jlbh + ",sktno=" + req.sktno;
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
                 int spsumje = 0;
                 foreach (MiriLin.PosData.Goods good in ticketInfo.GoodList)
@@ -882,7 +882,7 @@ namespace NorvaVo.Proc
                 else
                 {
                     res.message = "取销方信息失败: ";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //判断是否免税
@@ -901,7 +901,7 @@ namespace NorvaVo.Proc
                     else
                     {
                         MiriLin.Utils.CommonUtils.WriteLog("从交易中查乘客信息失败", req.sktno);
-                        return "02";
+                        return Constant.RETCODE_DATA_ERROR;
                     }
                 }
 
@@ -911,7 +911,7 @@ namespace NorvaVo.Proc
             {
                 MiriLin.Utils.CommonUtils.WriteLog("取开票信息失败: " + ex.ToString(), req.sktno);
                 res.message = "取开票信息失败: " + ex.ToString() + req.sktno;
-                return "-1";
+                return Constant.RETCODE_EXCEPTION;
             }
 
             //传给诺诺的订单号orderno=(POS_ORDER）ORDERNO
@@ -1009,7 +1009,7 @@ namespace NorvaVo.Proc
             //买受人电话
             res.telephone = "";
 
-            return "00";
+            return Constant.RETCODE_SUCCESS;
         }
 
         /// <summary>
@@ -1039,7 +1039,7 @@ namespace NorvaVo.Proc
                 msgInfo2 = ErrorMsg.E2001("没有查到款台配置");
                 MiriLin.Utils.CommonUtils.WriteLog("没有查到款台配置", req.sktno);
                 res.message = "没有查到款台配置";
-                return "02";
+                return Constant.RETCODE_DATA_ERROR;
             }
             try
             {
@@ -1069,7 +1069,7 @@ namespace NorvaVo.Proc
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("开票时先查询，该笔交易是否已经开过票,没开过不需要冲红", req.sktno_old);
                     res.message = "开票时先查询，该笔交易是否已经开过票,没开过不需要冲红";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 sbSql.Clear();
@@ -1084,13 +1084,13 @@ namespace NorvaVo.Proc
                     {
                         //销售的-不允许冲红
                         res.message = "是销售交易";
-                        return "02";
+                        return Constant.RETCODE_DATA_ERROR;
                     }
                 }
                 else
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("从销售记录中查小票信息失败", req.sktno);
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //根据销售记录和销售明细
@@ -1144,7 +1144,7 @@ namespace NorvaVo.Proc
                             {
                                 MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A1", req.sktno);
                                 res.message = "商品已选单退货";
-                                return "02";
+                                return Constant.RETCODE_DATA_ERROR;
                             }
                             else
                             {
@@ -1164,7 +1164,7 @@ namespace NorvaVo.Proc
                         {
                             MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A3", req.sktno);
                             res.message = "取商品信息失败";
-                            return "02";
+                            return Constant.RETCODE_DATA_ERROR;
                         }
                         ticketInfo.GoodList.Add(goods);
                     }
@@ -1172,7 +1172,7 @@ namespace NorvaVo.Proc
                 if (ticketInfo.GoodList.Count == 0)
                 {
                     res.message = "取商品信息失败";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
                 //根据销售记录和付款方式表
@@ -1212,7 +1212,7 @@ namespace NorvaVo.Proc
                 {
                     MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A5", req.sktno);
                     res.message = "取收款方式信息失败:";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
 
@@ -1237,7 +1237,7 @@ namespace NorvaVo.Proc
                     MiriLin.Utils.CommonUtils.WriteLog("开始加日志—A7", req.sktno);
                     MiriLin.Utils.CommonUtils.WriteLog("可开票金额为0，JLBH =" + req.jlbh + ",sktno=" + req.sktno, req.sktno);
                     res.message = "可开票金额为0，JLBH =" + req.jlbh + ",sktno=" + req.sktno;
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
                 int spsumje = 0;
                 foreach (MiriLin.PosData.Goods good in ticketInfo.GoodList)
@@ -1316,7 +1316,7 @@ namespace NorvaVo.Proc
                 else
                 {
                     res.message = "取销方信息失败: ";
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
 
 
@@ -1325,7 +1325,7 @@ namespace NorvaVo.Proc
             {
                 MiriLin.Utils.CommonUtils.WriteLog("取开票信息失败: " + ex.ToString(), req.sktno);
                 res.message = "取开票信息失败: " + ex.ToString() + req.sktno;
-                return "-1";
+                return Constant.RETCODE_EXCEPTION;
             }
 
             //收银机小票号一般做为诺诺发票开票订单号
@@ -1418,7 +1418,7 @@ namespace NorvaVo.Proc
             //买受人电话
             res.telephone = "";
 
-            return "00";
+            return Constant.RETCODE_SUCCESS;
         }
 
         /// <summary>
@@ -1449,12 +1449,12 @@ namespace NorvaVo.Proc
                     MiriLin.Utils.CommonUtils.WriteLog("callback", "反序列化出错了：" + ex.ToString());
                     res.message = "异常信息";
                     res.status = "9999";
-                    return "-1";
+                    return Constant.RETCODE_EXCEPTION;
                 }
                 //先将信息入库
                 string result = insertfpjl(_req, req, ref res);
 
-                if (result.Equals("00"))
+                if (result.Equals(Constant.RETCODE_SUCCESS))
                 {
                     res.status = "0000";
                     res.message = "同步成功";
@@ -1470,9 +1470,9 @@ namespace NorvaVo.Proc
             {
                 res.message = "异常信息";
                 res.status = "9999";
-                return "-1";
+                return Constant.RETCODE_EXCEPTION;
             }
-            return "00";
+            return Constant.RETCODE_SUCCESS;
         }
 
         /// <summary>
@@ -1488,9 +1488,9 @@ namespace NorvaVo.Proc
             MiriLin.Data.orderData orderData = new MiriLin.Data.orderData();
             orderData.detail = new List<BillingDetail>();
             string result = GetTicketInfo_Callback(_req, ref orderData);
-            if (!result.Equals("00"))
+            if (!result.Equals(Constant.RETCODE_SUCCESS))
             {
-                return "02";
+                return Constant.RETCODE_DATA_ERROR;
             }
             IDataProvider provider = DbHelper.PosProvider();
             object param = new object();
@@ -1508,7 +1508,7 @@ namespace NorvaVo.Proc
                 if (!flag)
                 {
                     DbHelper.RollBackTransaction(provider);
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
                 MiriLin.Utils.CommonUtils.WriteLog("callback—sktno的值", sktno);
                 int jlbhValue = int.Parse(jlbh);
@@ -1526,7 +1526,7 @@ namespace NorvaVo.Proc
                 {
                     LogHelper.Error("FPJL保存失败！sktno=" + sktno + " JLBH=" + jlbh, null);
                     DbHelper.RollBackTransaction(provider);
-                    return "02";
+                    return Constant.RETCODE_DATA_ERROR;
                 }
                 MiriLin.Utils.CommonUtils.WriteLog("插入fpjl", sktno);
                 //将销售清单-商品信息表保存
@@ -1546,9 +1546,9 @@ namespace NorvaVo.Proc
             catch (Exception)
             {
                 DbHelper.RollBackTransaction(provider);
-                return "02";
+                return Constant.RETCODE_DATA_ERROR;
             }
-            return "00";
+            return Constant.RETCODE_SUCCESS;
         }
 
         //***************************************************************************************************
@@ -1611,9 +1611,9 @@ namespace NorvaVo.Proc
                 {
                     res.message = "获取返回值失败:" + ex.Message.ToString();
                     res.status = "9999";
-                    return "-1";
+                    return Constant.RETCODE_EXCEPTION;
                 }
-                return "00";
+                return Constant.RETCODE_SUCCESS;
             }
 
             public static string callback(MiriLin.Data.BillJLBH_SKTNO _req, string content, ref MiriLin.Data.invoiceRes res)
@@ -1627,9 +1627,9 @@ namespace NorvaVo.Proc
                 {
                     res.message = "异常信息";
                     res.status = "9999";
-                    return "-1";
+                    return Constant.RETCODE_EXCEPTION;
                 }
-                return "00";
+                return Constant.RETCODE_SUCCESS;
             }
         }
         //***************************************************************************************************
@@ -1770,7 +1770,7 @@ namespace NorvaVo.Proc
                 MiriLin.Data.orderData res = new MiriLin.Data.orderData();
                 res.detail = new List<BillingDetail>();
                 string result = GetTicketInfo_Cancel(jlbhAndSktno, ref res);
-                if (result.Equals("00"))
+                if (result.Equals(Constant.RETCODE_SUCCESS))
                 {
                     req.hsje = double.Parse(res.ordertotal);
                     req.bhsje = double.Parse(res.bhtaxtotal);
@@ -2125,7 +2125,7 @@ namespace NorvaVo.Proc
                 jlbhAndSktno.sktno_old = sktno_old;
                 jlbhAndSktno.jlbh_old = int.Parse(jlbh_old);
                 string result2 = GetTicketInfo_Cancel(jlbhAndSktno, ref res);
-                if (!result2.Equals("00"))
+                if (!result2.Equals(Constant.RETCODE_SUCCESS))
                 {
                     msgInfo = ErrorMsg.E2001("冲红失败" + res.message);
                     return false;
@@ -2134,7 +2134,7 @@ namespace NorvaVo.Proc
             else
             {
                 string result2 = GetTicketInfo(jlbhAndSktno, ref res);
-                if (!result2.Equals("00"))
+                if (!result2.Equals(Constant.RETCODE_SUCCESS))
                 {
                     msgInfo = ErrorMsg.E2001("开票失败" + res.message);
                     return false;
