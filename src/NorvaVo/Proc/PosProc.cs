@@ -11,7 +11,6 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
 using System.Linq;
-using System.Net.Http;
 using System.Text;
 
 namespace NorvaVo.Proc
@@ -414,8 +413,7 @@ namespace NorvaVo.Proc
                 MiriLin.Utils.CommonUtils.WriteLog("开票金额=" + ticketsummny, req.sktno);
 
                 //商品分摊金额
-                double fptbl = 0;
-                fptbl = (double)ticketsummny / (double)spsumje;
+                double fptbl = (double)ticketsummny / spsumje;
                 MiriLin.Utils.CommonUtils.WriteLog("开票分摊比率=" + fptbl, req.sktno);
                 int fptbl_temp = 0;
                 for (int i = 0; i < ticketInfo.GoodList.Count; i++)
@@ -831,8 +829,7 @@ namespace NorvaVo.Proc
                 MiriLin.Utils.CommonUtils.WriteLog("开票金额=" + ticketsummny, req.sktno);
 
                 //商品分摊金额
-                double fptbl = 0;
-                fptbl = (double)ticketsummny / (double)spsumje;
+                double fptbl = (double)ticketsummny / spsumje;
                 MiriLin.Utils.CommonUtils.WriteLog("开票分摊比率=" + fptbl, req.sktno);
                 int fptbl_temp = 0;
                 for (int i = 0; i < ticketInfo.GoodList.Count; i++)
@@ -1265,8 +1262,7 @@ namespace NorvaVo.Proc
                 MiriLin.Utils.CommonUtils.WriteLog("开票金额=" + ticketsummny, req.sktno);
 
                 //商品分摊金额
-                double fptbl = 0;
-                fptbl = (double)ticketsummny / (double)spsumje;
+                double fptbl = (double)ticketsummny / spsumje;
                 MiriLin.Utils.CommonUtils.WriteLog("开票分摊比率=" + fptbl, req.sktno);
                 int fptbl_temp = 0;
                 for (int i = 0; i < ticketInfo.GoodList.Count; i++)
@@ -1738,7 +1734,7 @@ namespace NorvaVo.Proc
             resObj = null;
             msgInfo = null;
 
-            P_CancelFP req = new P_CancelFP();
+            P_CancelFP req = null;
             try
             {
                 req = MiriLin.Utils.JsonHelper.DeserializeJsonToObject<P_CancelFP>(MiriLin.Utils.JsonHelper.SerializeObject(reqObj));
@@ -1793,7 +1789,7 @@ namespace NorvaVo.Proc
                 }
 
                 //从接口配置里取税号
-                NorvaVo.Data.InterfaceParam inf = new NorvaVo.Data.InterfaceParam();
+                NorvaVo.Data.InterfaceParam inf;
                 string errMsg;
                 flag = NorvaVo.DBProc.PosDBProc.GetInterfaceParam("801", out inf, out errMsg);
                 if (flag)
@@ -1868,7 +1864,6 @@ namespace NorvaVo.Proc
             double taxrate = 0;
 
 
-            HttpResponseMessage response = new HttpResponseMessage();
             BillingOrder order = new BillingOrder();
             order.order.ordertotal = hsje;
             order.order.bhtaxtotal = bhsje;
@@ -1890,25 +1885,21 @@ namespace NorvaVo.Proc
             order.order.fphm = fphm;
             LogHelper.Info("", "AAA", "cancelpay接口请求orderno的值：=" + order.order.orderno, "");
             StringBuilder sbSql = new StringBuilder();
-            int result = -1;
             IDataProvider provider = DbHelper.PosProvider();
             object param = new object();
             try
             {
-                MiriLin.Data.invoiceRes res = new MiriLin.Data.invoiceRes();
                 string jsonData = Newtonsoft.Json.JsonConvert.SerializeObject(order);
-                string result1 = string.Empty;
+                string result = string.Empty;
                 LogHelper.Info(orderno, "退货传给诺诺的数据", MiriLin.Utils.PbUtil.Serialize(jsonData), "");
-                string url = http_hc;
-                string UrlSign = url;
-                LogHelper.Info(orderno, "退货传给诺诺的数据BBB", "url值为：" + UrlSign, "");
+                LogHelper.Info(orderno, "退货传给诺诺的数据BBB", "url值为：" + http_hc, "");
                 jsonData = MiriLin.Proc.dzfpEncrypt.Encrypt(jsonData);
                 MiriLin.Utils.CommonUtils.WriteBeginLog("退货传给诺诺的加密数据", MiriLin.Utils.PbUtil.Serialize(jsonData), orderno);
                 jsonData = "order=" + jsonData;
-                if (PosProcLibrary.Utils.HttpUtils.PostTrans(UrlSign, jsonData, ref result1))
+                if (PosProcLibrary.Utils.HttpUtils.PostTrans(http_hc, jsonData, ref result))
                 {
-                    MiriLin.Utils.CommonUtils.WriteLog("cancelpay请求接口返回的内容为：" + result1, "bbb");
-                    MiriLin.Data.invoiceRes cancelres = Newtonsoft.Json.JsonConvert.DeserializeObject<MiriLin.Data.invoiceRes>(result1);
+                    MiriLin.Utils.CommonUtils.WriteLog("cancelpay请求接口返回的内容为：" + result, "bbb");
+                    MiriLin.Data.invoiceRes cancelres = Newtonsoft.Json.JsonConvert.DeserializeObject<MiriLin.Data.invoiceRes>(result);
                     MiriLin.Utils.CommonUtils.WriteBeginLog("解析", MiriLin.Utils.PbUtil.Serialize(cancelres), orderno);
                     if (cancelres.status == "0000")
                     {
@@ -1925,7 +1916,6 @@ namespace NorvaVo.Proc
 
                             sbSql.Length = 0;
                             DateTime hcdt = DateTime.Now;
-                            DateTime systemDate = DateTime.Now.Date;
                             //直接插入FPJL_CH
                             sbSql.Append(@"insert into FPJL_CH (SKTNO,JLBH,HCRQ,HSJE,BHSJE,STATUS,BUYERNAME,PHONE,FPDM,FPHM,FPQQLSH) ");
                             sbSql.Append(@"values (:SKTNO,:JLBH,:HCRQ,:HSJE,:BHSJE,:STATUS,:BUYERNAME,:PHONE,:FPDM,:FPHM,:FPQQLSH)");
@@ -1939,7 +1929,6 @@ namespace NorvaVo.Proc
                                 return false;
                             }
                             MiriLin.Utils.CommonUtils.WriteLog("插入FPJL_CH", sktno);
-                            DateTime rq = DateTime.Now;
                             //将销售清单-商品信息表保存
                             foreach (BillingDetail det in detail)
                             {
@@ -1994,7 +1983,6 @@ namespace NorvaVo.Proc
                             MiriLin.Utils.CommonUtils.WriteLog("将保存FPJL_CH—0", sktno);
                             DateTime hcdt =System.Convert.ToDateTime(invoicedate);
                             DateTime systemdate = DateTime.Now;
-                            DateTime systemDate = DateTime.Now.Date;
                             MiriLin.Utils.CommonUtils.WriteLog("将保存FPJL_CH—1", sktno);
                             sbSql.Append(@"insert into FPJL_CH (SKTNO,JLBH,HCRQ,HSJE,BHSJE,STATUS,BUYERNAME,PHONE,FPDM,FPHM,FPQQLSH) ");
                             sbSql.Append(@" values(:SKTNO,:JLBH,:HCRQ,:HSJE,:BHSJE,:STATUS,:BUYERNAME,:PHONE,:FPDM,:FPHM,:FPQQLSH)");
@@ -2010,7 +1998,6 @@ namespace NorvaVo.Proc
                                 return false;
                             }
                             MiriLin.Utils.CommonUtils.WriteLog("插入FPJL_CH2", sktno);
-                            DateTime rq = DateTime.Now;
                             //将销售清单-商品信息表保存
                             foreach (BillingDetail det in detail)
                             {
@@ -2044,7 +2031,7 @@ namespace NorvaVo.Proc
                 }
                 else
                 {
-                    message = result1;
+                    message = result;
                     return false;
                 }
             }
@@ -2100,7 +2087,7 @@ namespace NorvaVo.Proc
                 return false;
             }
 
-            NorvaVo.Data.InterfaceParam inf = new NorvaVo.Data.InterfaceParam();
+            NorvaVo.Data.InterfaceParam inf;
             string errMsg;
             flag = NorvaVo.DBProc.PosDBProc.GetInterfaceParam("801", out inf, out errMsg);
             if (!flag)
@@ -2239,7 +2226,7 @@ namespace NorvaVo.Proc
 
                 DataProvider.IDataProvider provider = DbHelper.PosProvider();
                 object param = new object();
-                StringBuilder sbSql = new StringBuilder(); ;
+                StringBuilder sbSql = new StringBuilder();
                 //拿到返回值便可以存储-FPJL
                 if (req.invoiceType == "2")
                 {
@@ -2267,7 +2254,6 @@ namespace NorvaVo.Proc
 
                                 sbSql.Length = 0;
                                 DateTime hcdt = DateTime.Now;
-                                DateTime systemDate = DateTime.Now.Date;
                                 //直接插入FPJL_CH
                                 sbSql.Append(@"insert into FPJL_CH (SKTNO,JLBH,HCRQ,HSJE,BHSJE,STATUS,BUYERNAME,PHONE,FPDM,FPHM,FPQQLSH) ");
                                 sbSql.Append(@"values (:SKTNO,:JLBH,:HCRQ,:HSJE,:BHSJE,:STATUS,:BUYERNAME,:PHONE,:FPDM,:FPHM,:FPQQLSH)");
@@ -2329,10 +2315,8 @@ namespace NorvaVo.Proc
                                 //直接插入FPJL_CH
                                 sbSql.Clear();
                                 MiriLin.Utils.CommonUtils.WriteLog("将保存FPJL_CH—0",  sktno);
-                                DateTime systemdate = System.Convert.ToDateTime(res.invoicedate);
                                 DateTime yxrq = DateTime.Now;
 
-                                DateTime systemDate = DateTime.Now.Date;
                                 MiriLin.Utils.CommonUtils.WriteLog("将保存FPJL_CH—1", sktno);
                                 sbSql.Append(@"insert into FPJL_CH (SKTNO,JLBH,HCRQ,HSJE,BHSJE,STATUS,BUYERNAME,PHONE,FPDM,FPHM,FPQQLSH) ");
                                 sbSql.Append(@" values(:SKTNO,:JLBH,:HCRQ,:HSJE,:BHSJE,:STATUS,:BUYERNAME,:PHONE,:FPDM,:FPHM,:FPQQLSH)");
@@ -2398,7 +2382,6 @@ namespace NorvaVo.Proc
                     {
                         DbHelper.BeginTransaction(provider);
                         MiriLin.Utils.CommonUtils.WriteLog(" 保存 数据库proc 12345", req.orderNo);
-                      int  fdbh = int.Parse(jlbh);
                       int ret = 0;
                         //插入FPJL
                         sbSql.Length = 0;
@@ -2664,7 +2647,7 @@ namespace NorvaVo.Proc
 
 
 
-            NorvaVo.Data.InterfaceParam inf = new NorvaVo.Data.InterfaceParam();
+            NorvaVo.Data.InterfaceParam inf;
             string errMsg;
             bool isOk = NorvaVo.DBProc.PosDBProc.GetInterfaceParam("801", out inf, out errMsg);
             if (!isOk)
