@@ -34,13 +34,12 @@ namespace MiriLin.Utils
             return TransStr(value.ToString().Trim(), 850, 936);
         }
 
-        public static string TransStr(string scr, int scrCodepage, int desCodepage)
+        public static string TransStr(string src, int srcCodepage, int desCodepage)
         {
-            if (scr == null)
-                return scr;
-            byte[] temp = new byte[scr.Length];
-            temp = System.Text.Encoding.GetEncoding(scrCodepage).GetBytes(scr);
-            return System.Text.Encoding.GetEncoding(desCodepage).GetString(temp);
+            if (src == null)
+                return src;
+            byte[] temp = Encoding.GetEncoding(srcCodepage).GetBytes(src);
+            return Encoding.GetEncoding(desCodepage).GetString(temp);
         }
         #endregion
 

@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.Data.Common;
 
-using MiriLin.Utils;
-
 namespace MiriLin.Utils
 {
     // 数据库工具类

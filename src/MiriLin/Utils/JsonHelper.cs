@@ -14,8 +14,7 @@ namespace MiriLin.Utils
         ///</summary>  
         public static string SerializeObject(object o)
         {
-            string json = JsonConvert.SerializeObject(o);
-            return json;
+            return JsonConvert.SerializeObject(o);
         }
 
 
@@ -27,9 +26,7 @@ namespace MiriLin.Utils
         {
             JsonSerializer serializer = new JsonSerializer();
             StringReader sr = new StringReader(json);
-            object o = serializer.Deserialize(new JsonTextReader(sr), typeof(T));
-            T t = o as T;
-            return t;
+            return serializer.Deserialize(new JsonTextReader(sr), typeof(T)) as T;
         }
 
 
@@ -43,9 +40,7 @@ namespace MiriLin.Utils
             StringReader sr = new StringReader(json);
 
             //构建Json.net的读取流  
-            object o = serializer.Deserialize(new JsonTextReader(sr), typeof(List<T>));
-            List<T> list = o as List<T>;
-            return list;
+            return serializer.Deserialize(new JsonTextReader(sr), typeof(List<T>)) as List<T>;
         }
 
         ///<summary>  
@@ -53,8 +48,7 @@ namespace MiriLin.Utils
         ///</summary>  
         public static T DeserializeAnonymousType<T>(string json, T anonymousTypeObject)
         {
-            T t = JsonConvert.DeserializeAnonymousType(json, anonymousTypeObject);
-            return t;
+            return JsonConvert.DeserializeAnonymousType(json, anonymousTypeObject);
         }
 
 

@@ -41,9 +41,7 @@ namespace MiriLin.Utils
 
         public static void Write(string pathName, string logText)
         {
-            string logFileName;
-            DateTime dt = DateTime.Now; dt = dt.Date;
-            logFileName = dt.ToString("yyyy-MM-dd") + ".log";
+            string logFileName = DateTime.Now.ToString("yyyy-MM-dd") + ".log";
 
 
 
@@ -51,7 +49,7 @@ namespace MiriLin.Utils
             {
                 Directory.CreateDirectory(pathName);
             }
-            string path = System.IO.Path.Combine(pathName, logFileName);
+            string path = Path.Combine(pathName, logFileName);
             lock (sync)
             if (myWriter == null)
             {
@@ -81,7 +79,7 @@ namespace MiriLin.Utils
             else
             {
                 //如果与上一条记录对应的日志文件相同...
-                if (myWriter.FileName == System.IO.Path.Combine(pathName, logFileName))
+                if (myWriter.FileName == path)
                 {
                     //输出信息。
                     lock (sync)
@@ -103,7 +101,7 @@ namespace MiriLin.Utils
                     {
                         myWriter.Close();
                         myWriter.Dispose();
-                        myWriter = new MyStreamWriter(System.IO.Path.Combine(pathName, logFileName), true);
+                        myWriter = new MyStreamWriter(path, true);
                     }
                     catch
                     {
@@ -129,10 +127,7 @@ namespace MiriLin.Utils
 
         public static void WriteService(string pathName, string logText)
         {
-            string strService = "Service";
-            string logFileName;
-            DateTime dt = DateTime.Now; dt = dt.Date;
-            logFileName = strService + dt.ToString("yyyy-MM-dd") + ".log";
+            string logFileName = "Service" + DateTime.Now.ToString("yyyy-MM-dd") + ".log";
 
 
 
@@ -140,7 +135,7 @@ namespace MiriLin.Utils
             {
                 Directory.CreateDirectory(pathName);
             }
-            string path = System.IO.Path.Combine(pathName, logFileName);
+            string path = Path.Combine(pathName, logFileName);
             lock (sync)
             if (myWriter == null)
             {
@@ -170,7 +165,7 @@ namespace MiriLin.Utils
             else
             {
                 //如果与上一条记录对应的日志文件相同...
-                if (myWriter.FileName == System.IO.Path.Combine(pathName, logFileName))
+                if (myWriter.FileName == path)
                 {
                     //输出信息。
                     lock (sync)
@@ -192,7 +187,7 @@ namespace MiriLin.Utils
                     {
                         myWriter.Close();
                         myWriter.Dispose();
-                        myWriter = new MyStreamWriter(System.IO.Path.Combine(pathName, logFileName), true);
+                        myWriter = new MyStreamWriter(path, true);
                     }
                     catch
                     {

@@ -5,10 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.IO;
 
-using System.Data;
 using MiriLin.Utils;
-using System.Net.Http;
-using System.Net.Http.Headers;
 
 namespace PosProcLibrary.Utils
 {
@@ -29,15 +26,14 @@ namespace PosProcLibrary.Utils
             {
                 CommonUtils.WriteLog("接口请求数据" + data, "A-A");
 
-                byte[] buffer = System.Text.Encoding.UTF8.GetBytes(data);
+                byte[] buffer = Encoding.UTF8.GetBytes(data);
 
                 if (url.StartsWith("https", StringComparison.OrdinalIgnoreCase))
                 {
                     ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(CheckValidationResult);  //实现验证服务器端证书  
                 }
 
-                WebRequest request;
-                request = WebRequest.Create(new Uri(url));
+                WebRequest request = WebRequest.Create(new Uri(url));
 
                 request.Method = "POST";
                 request.ContentType = "application/x-www-form-urlencoded;charset=UTF-8";//统一声明为utf-8编码
@@ -53,8 +49,7 @@ namespace PosProcLibrary.Utils
                 using (var webResponse = request.GetResponse())
                 using (var streamReader = new StreamReader(webResponse.GetResponseStream()))
                 {
-                    string jsonStr = streamReader.ReadToEnd().Trim();
-                    response = jsonStr;
+                    response = streamReader.ReadToEnd().Trim();
                 }
 
                 CommonUtils.WriteLog(url + "接口返回数据：" + response, "B-B");
