@@ -129,12 +129,12 @@ namespace MiriLin.Utils
         #region 平台接口返回字符串解密
         public static string Decrypt(byte[] s)
 {
-    ushort key = 26493;
+    ushort key = PasswordEncryptUtils.KeyWord;
     byte[] str = new byte[s.Length];
     for (int i = 0; i < s.Length; i++)
     {
         str[i] = (byte)(s[i] ^ key >> 8);
-        key = (ushort)((s[i] + key) * 21469 + 12347);
+        key = (ushort)((s[i] + key) * PasswordEncryptUtils.C1 + PasswordEncryptUtils.C2);
     }
     return Encoding.Default.GetString(str, 0, str.Length);
 }
@@ -142,12 +142,12 @@ namespace MiriLin.Utils
 #region 平台接口返回字符串加密
 public static byte[] Encrypt(byte[] s)
 {
-    ushort key = 26493;
+    ushort key = PasswordEncryptUtils.KeyWord;
     byte[] str = new byte[s.Length];
     for (int i = 0; i < s.Length; i++)
     {
         str[i] = (byte)(s[i] ^ key >> 8);
-        key = (ushort)((str[i] + key) * 21469 + 12347);
+        key = (ushort)((str[i] + key) * PasswordEncryptUtils.C1 + PasswordEncryptUtils.C2);
     }
     return str;
 }

@@ -7,9 +7,9 @@ namespace MiriLin.Utils
     /// </summary>
     public class PasswordEncryptUtils
     {
-        private const int C1 = 21469;
-        private const int C2 = 12347;
-        private const int KeyWord = 26493;
+        internal const int C1 = 21469;
+        internal const int C2 = 12347;
+        internal const int KeyWord = 26493;
 
         /// <summary>
         /// 密码加密算法
