@@ -3,10 +3,6 @@
 **********************************************/
 namespace MiriLin.PosData
 {
-    /// <summary>
-    /// Public fields serialize under these exact names. payMoney is an int, so it holds only
-    /// whole-number amounts.
-    /// </summary>
     public class BackUpLoadCouponPayback
     {
         /// <summary>

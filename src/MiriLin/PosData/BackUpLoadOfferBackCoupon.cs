@@ -3,10 +3,6 @@
 **********************************************/
 namespace MiriLin.PosData
 {
-    /// <summary>
-    /// All amounts are ints, so no fractional value fits. validDate is kept as text and is never
-    /// parsed here.
-    /// </summary>
     public class BackUpLoadOfferBackCoupon
     {
         /// <summary>

@@ -3,10 +3,6 @@ using System.Collections.Generic;
 
 namespace MiriLin.PosData
 {
-    /// <summary>
-    /// Every field is a string, including amounts, rates and flags, so the JSON carries them as
-    /// strings. The caller formats numbers before assigning.
-    /// </summary>
     public class InvoiceDetail
     {
         /// <summary>
@@ -90,18 +86,12 @@ namespace MiriLin.PosData
     //该类为了生成json数据
     public class InvoiceOrder1
     {
-        /// <summary>
-        /// This wrapper nests all order fields under a top-level "order" key in the serialized
-        /// body. The inner order is created up front, so it is never null on a new instance.
-        /// </summary>
         public InvoiceOrder order = new InvoiceOrder();
     }
     public class InvoiceOrder
     {
         public InvoiceOrder()
         {
-            // The list starts empty so a new order serializes invoiceDetail as [] rather than
-            // null. The public setter can still replace it with null.
             invoiceDetail = new List<InvoiceDetail>();
         }
         /// <summary>
@@ -123,10 +113,6 @@ namespace MiriLin.PosData
         /// </summary>
         public string proxyInvoiceFlag { get; set; }
 
-        /// <summary>
-        /// Unset properties stay null, and Json.NET writes them as null by default unless the
-        /// serializer settings say otherwise.
-        /// </summary>
         public string departmentId { get; set; }//门店部门id
         public string clerkId { get; set; }//店员id
         public string buyerTel { get; set; }//购买方电话
@@ -143,10 +129,6 @@ namespace MiriLin.PosData
         public string callBackUrl { get; set; }//支付后回调地址:http://127.0.0.1:8081/pay/resultBack ,返回参数include:{“orderNo”:”12331321343123”,”code”:”0000”,”message”:”操作成功:,”result”:{“code”:”010”,”message”:”成功”}}
         public string billInfoNo { get; set; }//传递交易流水值
         public string buyerName { get; set; }//购买方名称
-        /// <summary>
-        /// invoiceDate is plain text with no date format applied here, so the caller must supply
-        /// the form the service expects.
-        /// </summary>
         public string invoiceDate { get; set; }//开票日期
         public string invoiceCode { get; set; }//发票代码
         public string invoiceNum { get; set; }//发票号码
@@ -157,9 +139,6 @@ namespace MiriLin.PosData
         public string productOilFlag { get; set; }//成品油标志：Y成品油，N非成品油
         public string salerTaxNum { get; set; }//销售方的纳税人识别号：开票时传递
         public string listName { get; set; }//清单名称：根据实际业务自定义名称：
-        /// <summary>
-        /// Items are serialized and sent in the same order they appear in this list.
-        /// </summary>
         public List<InvoiceDetail> invoiceDetail { get; set; }
 
         //发票上送明细

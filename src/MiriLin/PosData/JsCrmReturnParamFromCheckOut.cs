@@ -1,9 +1,5 @@
 namespace MiriLin.PosData
 {
-    /// <summary>
-    /// Point values returned after checkout. Both are doubles, so fractional points are kept as
-    /// given, with no rounding or range check.
-    /// </summary>
     public class JsCrmReturnParamFromCheckOut
     {
         /// <summary>

@@ -52,16 +52,12 @@ namespace MiriLin.PosData
         /// </summary>
         public string deptName
         {
-            // The public property deptName and the private field DeptName differ only in case.
-            // Json.NET writes only the public property, so the JSON key is deptName.
             get
             {
                 return DeptName;
             }
             set
             {
-                // The setter does no trimming or null check, so a null name is stored and
-                // serialized as null.
                 DeptName = value;
             }
         }
@@ -107,10 +103,6 @@ namespace MiriLin.PosData
     /// </summary>
     public class DeptGoodsCode
     {
-        /// <summary>
-        /// Both codes are plain strings with no validation, so an empty or null code is carried as
-        /// is.
-        /// </summary>
         public string deptCode;
         public string articleCode;
     }
@@ -128,9 +120,6 @@ namespace MiriLin.PosData
         /// 付款名称
         /// </summary>
         public string Name;
-        /// <summary>
-        /// Every money field in this class is an int, so amounts must be whole numbers.
-        /// </summary>
         public int PaymentType;
 
         /// <summary>
@@ -144,10 +133,6 @@ namespace MiriLin.PosData
         /// 超收金额
         /// </summary>
         public int MorePayedMoney;
-        /// <summary>
-        /// No field here is derived from another. Running totals such as sumSkfsMoney must be kept
-        /// consistent by the caller.
-        /// </summary>
         public int realuserMoney;
         public int zlclfs;
         public int mZLYYJE;
