@@ -24,7 +24,7 @@ namespace Tests
             MsgInfo msgInfo;
             Assert.True(Scan("queryInfoByOrderId", t.OrderNo, null, out res, out msgInfo));
             Assert.Equal("0000", res.status);
-            return JObject.Parse(BuildGapsTests.Decrypt(res.message));
+            return JObject.Parse(EncryptAndInterfaceParamTests.Decrypt(res.message));
         }
 
         [Fact]
@@ -88,7 +88,7 @@ namespace Tests
                 MsgInfo msgInfo;
                 Assert.True(Scan("queryInfoByOrderId", "no-such-order", null, out res, out msgInfo));
                 Assert.Equal("0000", res.status);
-                Assert.Equal("No.120161v9", (string)JObject.Parse(BuildGapsTests.Decrypt(res.message))["orderno"]);
+                Assert.Equal("No.120161v9", (string)JObject.Parse(EncryptAndInterfaceParamTests.Decrypt(res.message))["orderno"]);
                 Assert.True(Scan("callback", "no-such-order", "{}", out res, out msgInfo));
                 Assert.Equal("同步成功", res.message);
             });
@@ -103,12 +103,12 @@ namespace Tests
             MsgInfo msgInfo;
             Assert.True(Scan("queryInfoByOrderId", sale.OrderNo, null, out res, out msgInfo));
             Assert.Equal("9999", res.status);
-            Assert.Contains("已经开过", BuildGapsTests.Decrypt(res.message));
+            Assert.Contains("已经开过", EncryptAndInterfaceParamTests.Decrypt(res.message));
 
             Ticket ret = TestData.Return(TestData.Sale(25, 5));
             Assert.True(Scan("queryInfoByOrderId", ret.OrderNo, null, out res, out msgInfo));
             Assert.Equal("9999", res.status);
-            Assert.Equal("是退货交易", BuildGapsTests.Decrypt(res.message));
+            Assert.Equal("是退货交易", EncryptAndInterfaceParamTests.Decrypt(res.message));
         }
 
         [Fact]
@@ -149,7 +149,7 @@ namespace Tests
             MsgInfo msgInfo;
             Assert.True(Scan("queryInfoByOrderId", TestData.Sale(0, 28).OrderNo, null, out res, out msgInfo));
             Assert.Equal("9999", res.status);
-            Assert.Contains("可开票金额为0", BuildGapsTests.Decrypt(res.message));
+            Assert.Contains("可开票金额为0", EncryptAndInterfaceParamTests.Decrypt(res.message));
         }
 
         [Fact]

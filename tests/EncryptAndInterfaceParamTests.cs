@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Tests
 {
-    public class BuildGapsTests
+    public class EncryptAndInterfaceParamTests
     {
         public static string Decrypt(string hex)
         {
