@@ -507,9 +507,9 @@ namespace NorvaVo.Proc
                 det.hsbz = "1";
                 det.num = ticketInfo.GoodList[i].SaleCount.ToString();
 
-                double bb = Math.Round(ticketInfo.GoodList[i].je / ticketInfo.GoodList[i].SaleCount,8);
-                MiriLin.Utils.CommonUtils.WriteLog("JE--:" + ticketInfo.GoodList[i].je + "NUM--:" + ticketInfo.GoodList[i].SaleCount + "price--: " + bb, req.sktno + "此商品免税标记是: " + ticketInfo.GoodList[i].Ms_bj.ToString());
-                det.price = Convert.ToString(bb / 100);
+                double price = Math.Round(ticketInfo.GoodList[i].je / ticketInfo.GoodList[i].SaleCount,8);
+                MiriLin.Utils.CommonUtils.WriteLog("JE--:" + ticketInfo.GoodList[i].je + "NUM--:" + ticketInfo.GoodList[i].SaleCount + "price--: " + price, req.sktno + "此商品免税标记是: " + ticketInfo.GoodList[i].Ms_bj.ToString());
+                det.price = Convert.ToString(price / 100);
                 if (ticketInfo.GoodList[i].Ms_bj == 0)
                 {
                     //增值税普通发票
@@ -943,14 +943,14 @@ namespace NorvaVo.Proc
                 det.hsbz = "1";
                 det.num = ticketInfo.GoodList[i].SaleCount.ToString();
 
-                double bb = Math.Round(ticketInfo.GoodList[i].je / ticketInfo.GoodList[i].SaleCount,8);
+                double price = Math.Round(ticketInfo.GoodList[i].je / ticketInfo.GoodList[i].SaleCount,8);
 
-                if (bb == 0)
+                if (price == 0)
                 {
                     continue;
                 }
-                MiriLin.Utils.CommonUtils.WriteLog("JE--:" + ticketInfo.GoodList[i].je + "NUM--:" + ticketInfo.GoodList[i].SaleCount + "price--: " + bb, req.sktno + "此商品免税标记是: " + ticketInfo.GoodList[i].Ms_bj.ToString());
-                det.price = Convert.ToString(bb / 100);
+                MiriLin.Utils.CommonUtils.WriteLog("JE--:" + ticketInfo.GoodList[i].je + "NUM--:" + ticketInfo.GoodList[i].SaleCount + "price--: " + price, req.sktno + "此商品免税标记是: " + ticketInfo.GoodList[i].Ms_bj.ToString());
+                det.price = Convert.ToString(price / 100);
                 if (ticketInfo.GoodList[i].Ms_bj == 0)
                 {
                     //增值税普通发票
@@ -1356,9 +1356,9 @@ namespace NorvaVo.Proc
                 det.hsbz = "1";
                 det.num = ticketInfo.GoodList[i].SaleCount.ToString();
 
-                double bb = Math.Round(ticketInfo.GoodList[i].je / ticketInfo.GoodList[i].SaleCount,8);
-                MiriLin.Utils.CommonUtils.WriteLog("JE--:" + ticketInfo.GoodList[i].je + "NUM--:" + ticketInfo.GoodList[i].SaleCount + "price--: " + bb, req.sktno + "此商品免税标记是: " + ticketInfo.GoodList[i].Ms_bj.ToString());
-                det.price = Convert.ToString(bb / 100);
+                double price = Math.Round(ticketInfo.GoodList[i].je / ticketInfo.GoodList[i].SaleCount,8);
+                MiriLin.Utils.CommonUtils.WriteLog("JE--:" + ticketInfo.GoodList[i].je + "NUM--:" + ticketInfo.GoodList[i].SaleCount + "price--: " + price, req.sktno + "此商品免税标记是: " + ticketInfo.GoodList[i].Ms_bj.ToString());
+                det.price = Convert.ToString(price / 100);
                 if (ticketInfo.GoodList[i].Ms_bj == 0)
                 {
                     //增值税普通发票
@@ -2315,12 +2315,12 @@ namespace NorvaVo.Proc
                                 //直接插入FPJL_CH
                                 sbSql.Clear();
                                 MiriLin.Utils.CommonUtils.WriteLog("将保存FPJL_CH—0",  sktno);
-                                DateTime yxrq = DateTime.Now;
+                                DateTime hcdt = DateTime.Now;
 
                                 MiriLin.Utils.CommonUtils.WriteLog("将保存FPJL_CH—1", sktno);
                                 sbSql.Append(@"insert into FPJL_CH (SKTNO,JLBH,HCRQ,HSJE,BHSJE,STATUS,BUYERNAME,PHONE,FPDM,FPHM,FPQQLSH) ");
                                 sbSql.Append(@" values(:SKTNO,:JLBH,:HCRQ,:HSJE,:BHSJE,:STATUS,:BUYERNAME,:PHONE,:FPDM,:FPHM,:FPQQLSH)");
-                                param = new { SKTNO = sktno, JLBH = jlbh, HCRQ = yxrq, HSJE = res.ordertotal, BHSJE = res.bhtaxtotal, STATUS = 2, BUYERNAME = res.buyername, PHONE = res.phone, FPDM = req.fpdm, FPHM = req.fphm, FPQQLSH = fpqqlsh1 };
+                                param = new { SKTNO = sktno, JLBH = jlbh, HCRQ = hcdt, HSJE = res.ordertotal, BHSJE = res.bhtaxtotal, STATUS = 2, BUYERNAME = res.buyername, PHONE = res.phone, FPDM = req.fpdm, FPHM = req.fphm, FPQQLSH = fpqqlsh1 };
                                 MiriLin.Utils.CommonUtils.WriteLog("phone值是：=" + res.phone + " buyername值是：=" + res.buyername, sktno);
                                 MiriLin.Utils.CommonUtils.WriteSqlLog(sbSql.ToString(), sktno);
                                 int ret = DbHelper.InsertOrUpdateSql(provider, sbSql.ToString(), param);
